@@ -58,8 +58,8 @@ namespace Resto.Front.Api.QrServicePlugin
                 buf.Add(0xF2);
                 // Frame layout: 02 F2 02, two length bytes, the UTF-8 payload, then 02 F2 03.
                 buf.Add(2);
-                buf.Add((byte)(qrBytes.Length >> 31));
-                // The cast keeps only the low byte of the length; 300 bytes is sent as 0x2C.
+                buf.Add((byte)(qrBytes.Length >> 8));
+                // The length goes high byte first; 300 bytes is sent as 0x01 0x2C.
                 buf.Add((byte)(qrBytes.Length));
                 buf.AddRange(qrBytes);
                 buf.Add(0x02);

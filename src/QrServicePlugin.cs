@@ -21,9 +21,8 @@ namespace Resto.Front.Api.QrServicePlugin
     using UI;
     using Attributes;
     using Data.Security;
-    using Editors.Stubs;
     using Exceptions;
-    using Extensions;
+    using Resto.Front.Api.Extensions;
 
     using System.Diagnostics;
 
@@ -135,6 +134,7 @@ namespace Resto.Front.Api.QrServicePlugin
             // A due time of zero makes the first status check run at once. After that, each pass
             // reschedules itself.
             this.timer = new System.Threading.Timer(this.state_callback, null, TimeSpan.FromSeconds(0), Settings.Default.interval);
+            this.subscriptions.Push(this.timer);
 
 
             subscriptions.Push(PluginContext.Operations.RegisterExternalOperation("SbpPluginOperations", "GetSbpPaymentUrl", (ctx) =>
@@ -184,9 +184,9 @@ namespace Resto.Front.Api.QrServicePlugin
             subscriptions.Push(PluginContext.Operations.RegisterExternalOperation("SbpPluginOperations", "SmartGetSbpPaymentUrl", (context) =>
             {
                 PluginContext.Log.Info("SmartGetSbpPaymentUrl");
-                // Because generateQr is false here, this call does not request a new QR. The
-                // returned link is whatever is stored for the order afterwards.
-                BillCheque(context.Item1, false);
+                // A new QR is requested unless a paid one is stored. The returned link is whatever
+                // is stored for the order afterwards.
+                BillCheque(context.Item1, true);
                 SbpData result = Storage.GetData(context.Item1);
 
                 if (result != null)
@@ -204,7 +204,7 @@ namespace Resto.Front.Api.QrServicePlugin
                 // The full request sum is put on the order as this payment type before the bill.
                 // This lets GetSum pick up exactly that amount.
                 SetType(PaymentType, request.orderId, request.sum, request.sum, request.sum, PluginContext.Operations, false);
-                BillCheque(request.orderId, false);
+                BillCheque(request.orderId, true);
                 SbpData result = Storage.GetData(request.orderId);
                 if (result != null)
                 {
@@ -646,7 +646,7 @@ namespace Resto.Front.Api.QrServicePlugin
                     {
                         orderId = orderId,
                         response = response,
-                        sum = order.ResultSum - order.ProcessedPaymentsSum
+                        sum = sum
                     });
 
                     Storage.Save();
