@@ -26,9 +26,9 @@ namespace Resto.Front.Api.QrServicePlugin.Tests
             Terminal.UnloadPlugin(Plugin);
 
             var port = "/tmp/qr-display-" + Guid.NewGuid().ToString("N");
-            // The display keeps its port open for the life of the process, and so does its pty.
+            // The display keeps its port open for the rest of the run, and so does its pty.
             var socat = Process.Start("socat", $"pty,raw,echo=0,link={port} pty,raw,echo=0,link={port}-end");
-            AppDomain.CurrentDomain.ProcessExit += (sender, e) => socat.Kill();
+            AppDomain.CurrentDomain.DomainUnload += (sender, e) => socat.Kill();
             Until(() => File.Exists(port + "-end"));
             var received = new StringBuilder();
             var stream = new FileStream(port + "-end", FileMode.Open, FileAccess.Read);

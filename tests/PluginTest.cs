@@ -35,11 +35,6 @@ namespace Resto.Front.Api.QrServicePlugin.Tests
         {
             File.Delete("data.json");
             File.Delete("cashlinks.json");
-            Restart(answers, fz54, settings);
-        }
-
-        protected void Restart(string answers = "", bool fz54 = false, params (string name, object value)[] settings)
-        {
             Settings.Default.Reset();
             Settings.Default["qr_service_url"] = $"ws://127.0.0.1:{Port}/sbp";
             Settings.Default["customer_qr_url"] = $"http://127.0.0.1:{Port}";

@@ -7,6 +7,7 @@ namespace FrontHost
     using System.IO;
     using System.Linq;
     using System.Reflection;
+    using System.Runtime.InteropServices;
     using Resto.Front.Api;
     using Resto.Front.Api.Stub;
 
@@ -54,8 +55,14 @@ namespace FrontHost
 
             terminal.UnloadPlugin(plugin);
             terminal.Out.WriteLine("Registered: " + terminal.Registrations());
-            Environment.Exit(0);
+            // Mono's exit waits for a thread that sits in a serial read (the displays' readers)
+            // and never ends, so the host ends its process at once.
+            Console.Out.Flush();
+            _exit(0);
         }
+
+        [DllImport("libc")]
+        private static extern void _exit(int status);
 
         private static void Run(Terminal terminal, string[] words)
         {

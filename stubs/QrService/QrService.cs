@@ -29,6 +29,7 @@ namespace QrService
             this.output = TextWriter.Synchronized(output);
             baseUrl = "http://127.0.0.1:" + port;
             Server = new HttpServer(IPAddress.Loopback, port);
+            Server.Log.Output = (data, file) => this.output.WriteLine("socket: " + data.Message.Split('\n')[0]);
             Server.AddWebSocketService<SbpSocket>("/sbp", socket => socket.Service = this);
             Server.OnGet += (sender, e) => Reply(e, Pay(e.Request.Url.AbsolutePath, e.Request.QueryString["id"]));
             Server.OnPost += (sender, e) => Reply(e, Display(e.Request.Url.AbsolutePath, new StreamReader(e.Request.InputStream).ReadToEnd()));
