@@ -188,7 +188,7 @@ namespace Resto.Front.Api.Stub
             }
             catch (TargetInvocationException e)
             {
-                Out.WriteLine($"Plugin constructor stopped: {e.InnerException.GetType().Name}: {e.InnerException.Message}");
+                Out.WriteLine($"Plugin constructor stopped: {e.InnerException.GetType().Name}: {e.InnerException.Message} Going on with what it registered.");
             }
             return plugin;
         }
