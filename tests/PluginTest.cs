@@ -3,6 +3,8 @@
 namespace Resto.Front.Api.QrServicePlugin.Tests
 {
     using System;
+    using System.ComponentModel;
+    using System.Configuration;
     using System.Diagnostics;
     using System.IO;
     using System.Net;
@@ -35,7 +37,12 @@ namespace Resto.Front.Api.QrServicePlugin.Tests
         {
             File.Delete("data.json");
             File.Delete("cashlinks.json");
-            Settings.Default.Reset();
+            // Back to the defaults in place: a reload would race with the threads of the plugin
+            // stopped before.
+            foreach (SettingsProperty property in Settings.Default.Properties)
+            {
+                Settings.Default[property.Name] = TypeDescriptor.GetConverter(property.PropertyType).ConvertFromInvariantString((string)property.DefaultValue);
+            }
             Settings.Default["qr_service_url"] = $"ws://127.0.0.1:{Port}/sbp";
             Settings.Default["customer_qr_url"] = $"http://127.0.0.1:{Port}";
             Settings.Default["interval"] = TimeSpan.FromMilliseconds(200);

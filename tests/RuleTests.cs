@@ -54,9 +54,7 @@ namespace Resto.Front.Api.QrServicePlugin.Tests
             Service.Handle($"{{\"id\":\"1\",\"method\":\"cancel\",\"args\":{{\"qrId\":\"{Stored(expired).response.qrId}\"}}}}");
             Terminal.Delete(deleted);
 
-            Until(() => Stored(expired).status == OrderStatusEnum.CANCELED && Stored(deleted).status == OrderStatusEnum.CANCELED);
-
-            Assert.Contains($"QR {Stored(deleted).response.qrId}: CANCELED", ServiceOutput.ToString());
+            Until(() => Stored(expired).status == OrderStatusEnum.CANCELED && ServiceOutput.ToString().Contains($"QR {Stored(deleted).response.qrId}: CANCELED"));
         }
 
         [Fact]

@@ -112,10 +112,7 @@ namespace Resto.Front.Api.Attributes
     {
         public PluginLicenseModuleIdAttribute(int moduleId)
         {
-            ModuleId = moduleId;
         }
-
-        public int ModuleId { get; }
     }
 }
 

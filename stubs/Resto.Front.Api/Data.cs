@@ -112,7 +112,6 @@ namespace Resto.Front.Api.Data.Security
 {
     public interface IUser
     {
-        string Name { get; }
     }
 
     public interface ICredentials
