@@ -61,8 +61,9 @@ namespace QrService
             {
                 reply["error"] = e.Message;
             }
-            output.WriteLine("-> " + reply.ToString(Newtonsoft.Json.Formatting.None));
-            return reply.ToString(Newtonsoft.Json.Formatting.None);
+            var text = reply.ToString(Newtonsoft.Json.Formatting.None);
+            output.WriteLine("-> " + text);
+            return text;
         }
 
         private JObject Handle(string method, JObject args)
