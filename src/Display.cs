@@ -25,7 +25,7 @@ namespace Resto.Front.Api.QrServicePlugin
                 {
                     PluginContext.Log.Info("Com read: " + sp.ReadLine());
                 }
-            });
+            }).ContinueWith(t => PluginContext.Log.Error(t.Exception.ToString()), TaskContinuationOptions.OnlyOnFaulted);
         }
 
         public static Display Instance

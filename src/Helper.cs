@@ -76,14 +76,14 @@ namespace Resto.Front.Api.QrServicePlugin
                 }
                 if (Properties.Settings.Default.qr_display_type == 2)
                 {
-                    var qrGenerator = new QRCodeGenerator();
+                    using var qrGenerator = new QRCodeGenerator();
                     // ECC level Q lets the code still scan with roughly a quarter of it damaged.
-                    var qrCodeData = qrGenerator.CreateQrCode(qr, QRCodeGenerator.ECCLevel.Q);
-                    var qrCode = new QRCode(qrCodeData);
+                    using var qrCodeData = qrGenerator.CreateQrCode(qr, QRCodeGenerator.ECCLevel.Q);
+                    using var qrCode = new QRCode(qrCodeData);
                     // 20 pixels per module; a 25-module code gives a 500-pixel image.
-                    Bitmap qrCodeImage = qrCode.GetGraphic(20);
+                    using Bitmap qrCodeImage = qrCode.GetGraphic(20);
 
-                    var stream = new MemoryStream();
+                    using var stream = new MemoryStream();
                     // GIF must match the data:image/gif prefix that CustomerQr.Show adds.
                     qrCodeImage.Save(stream, System.Drawing.Imaging.ImageFormat.Gif);
 

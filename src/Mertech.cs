@@ -85,6 +85,8 @@ namespace Resto.Front.Api.QrServicePlugin
             catch (Exception e)
             {
                 PluginContext.Log.Error(e.ToString());
+                // Helper.Hide warns the cashier that the old code may still be shown.
+                throw;
             }
         }
     }

@@ -36,7 +36,7 @@ namespace Resto.Front.Api.QrServicePlugin
                 {
                     PluginContext.Log.Info("Com read: " + sp.ReadLine());
                 }
-            });
+            }).ContinueWith(t => PluginContext.Log.Error(t.Exception.ToString()), TaskContinuationOptions.OnlyOnFaulted);
         }
 
         /// <summary>
@@ -103,6 +103,7 @@ namespace Resto.Front.Api.QrServicePlugin
             catch (Exception e)
             {
                 PluginContext.Log.Error(e.ToString());
+                throw;
             }
         }
 
@@ -117,6 +118,7 @@ namespace Resto.Front.Api.QrServicePlugin
             catch (Exception e)
             {
                 PluginContext.Log.Error(e.ToString());
+                throw;
             }
         }
     }

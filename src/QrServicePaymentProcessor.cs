@@ -49,7 +49,7 @@ namespace Resto.Front.Api.QrServicePlugin
             // Silent payment is otherwise allowed only for a positive order sum with cash links on
             // and a default link above zero. PaySilently checks the same link rule before calling
             // Pay.
-            if (PluginContext.Operations.GetOrderById(orderId.Value).ResultSum > 0
+            if (orderId.HasValue && PluginContext.Operations.GetOrderById(orderId.Value).ResultSum > 0
                 && !(QrServicePlugin.CurrentScreen is IOrderPayScreen)
                 && Properties.Settings.Default.use_cash_links
                 && Properties.Settings.Default.default_cash_link > 0) return true;
@@ -73,7 +73,7 @@ namespace Resto.Front.Api.QrServicePlugin
                     QrServicePlugin.CashLinksStorage.GetData().Select(a => a.number).ToList(), a => a.ToString(), -1, ButtonWidth.Wide);
                     // The chooser returns -1 when dismissed, which leaves the link null so Pay
                     // resolves it later.
-                    QrServicePlugin.CashLinkNumber = linkRet == -1 ? null : (int?)linkRet;
+                    QrServicePlugin.CashLinkNumber = linkRet == -1 ? null : (int?)QrServicePlugin.CashLinksStorage.GetData()[linkRet].number;
                 }
             }
         }
@@ -178,10 +178,10 @@ namespace Resto.Front.Api.QrServicePlugin
                         }
                         else
                         {
-                            // When cancellation fails, the record is kept and its response stays
-                            // unset, so a new QR is requested while the existing record stays in
-                            // storage.
+                            // When cancellation fails, a new QR is requested all the same and its
+                            // record replaces the old one, so that status and refunds follow it.
                             PluginContext.Log.Info("Что-то пошло не так");
+                            data = null;
                         }
                     }
                 }
@@ -210,13 +210,13 @@ namespace Resto.Front.Api.QrServicePlugin
                             {
                                 var linkRet = viewManager.ShowChooserPopup("Выберите ссылку",
                                 QrServicePlugin.CashLinksStorage.GetData().Select(a => a.number).ToList(), a => a.ToString(), -1, ButtonWidth.Wide);
-                                // A dismissed chooser returns -1, so any non-positive result
-                                // aborts the payment instead of looping forever.
-                                if (linkRet <= 0)
+                                // A dismissed chooser returns -1, which aborts the payment
+                                // instead of looping forever.
+                                if (linkRet < 0)
                                 {
                                     throw new PaymentActionFailedException("Не выбрана кассовая ссылка");
                                 }
-                                number = linkRet;
+                                number = QrServicePlugin.CashLinksStorage.GetData()[linkRet].number;
                                 if (QrServicePlugin.CashLinksStorage.GetData().Any(a => a.number == number))
                                 {
                                     break;

@@ -78,6 +78,8 @@ namespace Resto.Front.Api.QrServicePlugin
 
         private static QrServicePaymentProcessor paymentProcessor;
 
+        private static bool ownsUiDispatcher;
+
         public void Dispose()
         {
             // Subscriptions are disposed in reverse order of registration.
@@ -132,8 +134,9 @@ namespace Resto.Front.Api.QrServicePlugin
             }
 
             // A due time of zero makes the first status check run at once. After that, each pass
-            // reschedules itself.
-            this.timer = new System.Threading.Timer(this.state_callback, null, TimeSpan.FromSeconds(0), Settings.Default.interval);
+            // reschedules itself. The timer is started once the field holds it.
+            this.timer = new System.Threading.Timer(this.state_callback);
+            this.timer.Change(TimeSpan.FromSeconds(0), Settings.Default.interval);
             this.subscriptions.Push(this.timer);
 
 
@@ -343,7 +346,7 @@ namespace Resto.Front.Api.QrServicePlugin
                 }
                 var answer = ctx.manager.ShowChooserPopup("Выберите ссылку", CashLinksStorage.GetData().Select(a => a.number).ToList(), x => x.ToString(), -1, ButtonWidth.Three);
                 // -1 means the chooser was dismissed, which leaves no link selected.
-                CashLinkNumber = answer != -1 ? answer : (int?)null;
+                CashLinkNumber = answer != -1 ? CashLinksStorage.GetData()[answer].number : (int?)null;
             }
             catch (Exception e)
             {
@@ -483,14 +486,16 @@ namespace Resto.Front.Api.QrServicePlugin
                                 }
                                 catch (EntityAlreadyInUseException)
                                 {
-                                    // The order is open for editing elsewhere. The entry keeps its
-                                    // NEW status, so the payment is tried again on the next tick.
+                                    // The order is open for editing elsewhere. The entry goes back to
+                                    // NEW, so the payment is tried again on the next tick.
+                                    data.status = OrderStatusEnum.NEW;
                                     PluginContext.Operations.AddWarningMessage("Заказ заблокирован, для добавления оплаты сбербанк QR необходимо выйти из режима заказа", "QrService", null);
                                     continue;
                                 }
                                 catch (Exception e)
                                 {
                                     PluginContext.Log.Error(e.ToString());
+                                    data.status = OrderStatusEnum.NEW;
                                     continue;
                                 }
                             }
@@ -532,8 +537,15 @@ namespace Resto.Front.Api.QrServicePlugin
             finally
             {
                 // This always runs, even after an early return or an exception, so polling resumes
-                // at the configured interval.
-                this.timer.Change(Settings.Default.interval, Settings.Default.interval);
+                // at the configured interval. A pass still running at Dispose finds the timer
+                // disposed.
+                try
+                {
+                    this.timer.Change(Settings.Default.interval, Settings.Default.interval);
+                }
+                catch (ObjectDisposedException)
+                {
+                }
             }
         }
 
@@ -607,11 +619,12 @@ namespace Resto.Front.Api.QrServicePlugin
                 if (oldSbpData != null)
                 {
                     // A paid QR is never replaced. An unpaid earlier one is cancelled before a new
-                    // one is made.
+                    // one is made, and kept when none is made.
                     if (oldSbpData.status == OrderStatusEnum.PAID)
                         return null;
 
-                    SBP.CancelAndReturn(orderId);
+                    if (generateQr)
+                        SBP.CancelAndReturn(orderId);
                 }
 
                 var sum = GetSum(order);
@@ -827,6 +840,7 @@ namespace Resto.Front.Api.QrServicePlugin
                 return;
             }
 
+            ownsUiDispatcher = true;
             using (var uiThreadStartedSignal = new ManualResetEvent(initialState: false))
             {
                 var uiThread = new Thread(() =>
@@ -851,8 +865,13 @@ namespace Resto.Front.Api.QrServicePlugin
         }
 
         /// <summary>
-        /// The shutdown is queued, not awaited. It assumes an Application exists.
+        /// Only the dispatcher that this plugin started is shut down, never the host's. The
+        /// shutdown is queued, not awaited.
         /// </summary>
-        private static void ShutdownUiDispatcher() => Application.Current.Dispatcher.BeginInvokeShutdown(DispatcherPriority.Normal);
+        private static void ShutdownUiDispatcher()
+        {
+            if (ownsUiDispatcher)
+                Application.Current.Dispatcher.BeginInvokeShutdown(DispatcherPriority.Normal);
+        }
     }
 }

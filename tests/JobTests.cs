@@ -58,18 +58,27 @@ namespace Resto.Front.Api.QrServicePlugin.Tests
             Assert.Equal(OrderStatus.Closed, order.Status);
             Assert.Equal(1000, order.ProcessedPaymentsSum);
             Assert.Equal(OrderStatusEnum.PAID, Stored(order).status);
+
+            // Paid while the cashier is on the pay screen: paid once the cashier leaves it.
+            var second = Terminal.CreateOrder(500, false);
+            Terminal.ChangeScreen(true);
+            Terminal.Bill(second);
+            Pay(Stored(second).response.qrId);
+            Until(() => Output.ToString().Contains("can't pay order 2 silently"));
+            Terminal.ChangeScreen(false);
+            Until(() => second.Status == OrderStatus.Closed);
         }
 
         [Fact]
         public void Pay_screen_takes_the_chosen_cash_link()
         {
-            Start("1\n", true, ("use_cash_links", true));
+            Start("0\n", true, ("use_cash_links", true));
             QrServicePlugin.CashLinksStorage.GetData().AddRange(new[] { new CashLink { number = 1, cashQrId = "A" }, new CashLink { number = 2, cashQrId = "B" } });
             var order = Terminal.CreateOrder(1000, false);
 
             Terminal.AddPayment(order, Terminal.Qr, null);
 
-            Assert.Equal(2, QrServicePlugin.CashLinkNumber);
+            Assert.Equal(1, QrServicePlugin.CashLinkNumber);
         }
 
         [Fact]
@@ -201,7 +210,7 @@ namespace Resto.Front.Api.QrServicePlugin.Tests
         [Fact]
         public void Cash_link_is_asked_before_the_bill_and_before_the_cheque()
         {
-            Start("3\n1\n", settings: ("use_cash_links", true));
+            Start("3\n0\n", settings: ("use_cash_links", true));
             QrServicePlugin.CashLinksStorage.GetData().AddRange(new[] { new CashLink { number = 1, cashQrId = "A" }, new CashLink { number = 2, cashQrId = "B" } });
 
             Terminal.Bill(Terminal.CreateOrder(1000, false));
@@ -209,7 +218,7 @@ namespace Resto.Front.Api.QrServicePlugin.Tests
 
             QrServicePlugin.CashLinkNumber = null;
             Terminal.Close(Terminal.CreateOrder(500, false));
-            Assert.Equal(2, QrServicePlugin.CashLinkNumber);
+            Assert.Equal(1, QrServicePlugin.CashLinkNumber);
         }
 
         [Fact]
@@ -220,6 +229,7 @@ namespace Resto.Front.Api.QrServicePlugin.Tests
             Terminal.RunOperation("SmartGetSbpPaymentUrl", order.Id);
 
             Terminal.Bill(order);
+            Assert.Equal(OrderStatusEnum.NEW, Stored(order).status);
             Assert.Contains("Customer display /api/qr/show: type sbp, text Оплата по QR-коду СБП, sum 1234", ServiceOutput.ToString());
 
             Terminal.Return(order);

@@ -203,12 +203,9 @@ namespace Resto.Front.Api.Extensions
 
     public static class ViewManagerExtensions
     {
-        /// <summary>The chosen item, or <paramref name="selectedItem"/> when the chooser is dismissed.</summary>
-        public static T ShowChooserPopup<T>(this IViewManager viewManager, string title, IList<T> items, Func<T, string> textOf, T selectedItem, ButtonWidth buttonWidth)
-        {
-            var index = viewManager.ShowChooserPopup(title, items.Select(textOf).ToList(), items.IndexOf(selectedItem), buttonWidth);
-            return index >= 0 && index < items.Count ? items[index] : selectedItem;
-        }
+        /// <summary>The chosen index, or -1 when the chooser is dismissed.</summary>
+        public static int ShowChooserPopup<T>(this IViewManager viewManager, string title, IList<T> items, Func<T, string> textOf, int selectedIndex, ButtonWidth buttonWidth) =>
+            viewManager.ShowChooserPopup(title, items.Select(textOf).ToList(), selectedIndex, buttonWidth);
     }
 
     public static class OperationServiceExtensions
