@@ -103,13 +103,13 @@ namespace Resto.Front.Api.QrServicePlugin
             {
                 try
                 {
-                    // try to re-get the order
-                    var currOrder = QrServicePlugin.Storage.GetData(order.Id);
-                    if (currOrder != null && !currOrder.fastfood)
+                    // The stored QR record of the order, read again on each attempt.
+                    var data = QrServicePlugin.Storage.GetData(order.Id);
+                    if (data != null && !data.fastfood)
                     {
                         // The payment sum is set to the stored QR sum, only for non-fastfood
                         // records, so the payment matches the amount the QR was issued for.
-                        operationService.ChangePaymentItemSum(currOrder.sum, currOrder.sum, currOrder.sum, paymentItem, order, operationService.AuthenticateByPin("PIN_PLACEHOLDER"));
+                        operationService.ChangePaymentItemSum(data.sum, data.sum, data.sum, paymentItem, order, operationService.AuthenticateByPin("PIN_PLACEHOLDER"));
                         break;
                     }
                 }

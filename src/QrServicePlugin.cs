@@ -551,13 +551,13 @@ namespace Resto.Front.Api.QrServicePlugin
 
         public Data.Cheques.CashCheque CashCheque( Guid orderId)
         {
-            var cassOrder = PluginContext.Operations.TryGetOrderById(orderId);
-            if (cassOrder != null)
+            var order = PluginContext.Operations.TryGetOrderById(orderId);
+            if (order != null)
             {
                 var type = PaymentType;
                 // Only orders carrying this plugin's payment type are handled. All others get no
                 // cheque changes.
-                if (type != null && cassOrder.Payments.Any(c => c.Type?.Name == type.Name))
+                if (type != null && order.Payments.Any(c => c.Type?.Name == type.Name))
                 {
                     PluginContext.Log.Info("CashCheque " + orderId);
                     if(use_fz54)
@@ -670,16 +670,16 @@ namespace Resto.Front.Api.QrServicePlugin
 
                     if(!Settings.Default.use_cash_links)
                     {
-                        var sb = new XElement("doc");
-                        var bef = new XElement(Settings.Default.before_qr_size);
-                        bef.Add(new XElement("center", Settings.Default.before_qr_text));
-                        var aft = new XElement(Settings.Default.after_qr_size);
-                        aft.Add(new XElement("center", Settings.Default.after_qr_text));
-                        sb.Add(bef);
+                        var doc = new XElement("doc");
+                        var before = new XElement(Settings.Default.before_qr_size);
+                        before.Add(new XElement("center", Settings.Default.before_qr_text));
+                        var after = new XElement(Settings.Default.after_qr_size);
+                        after.Add(new XElement("center", Settings.Default.after_qr_text));
+                        doc.Add(before);
                         var qr = new XElement("qrcode", response.qr);
                         qr.SetAttributeValue("size", Settings.Default.qrsize);
-                        sb.Add(qr);
-                        sb.Add(aft);
+                        doc.Add(qr);
+                        doc.Add(after);
 
                         if (!use_fz54 && !(order is IDeliveryOrder))
                         {
@@ -699,13 +699,13 @@ namespace Resto.Front.Api.QrServicePlugin
                             PluginContext.Log.Info("Printing on precheque" + response.qr);
                             return new BillCheque
                             {
-                                AfterFooter = sb,
+                                AfterFooter = doc,
                             };
                         }
 
                         if (Settings.Default.print_on_receipt_printer)
                         {
-                            PluginContext.Operations.Print(PluginContext.Operations.GetReportPrinter(), sb, false);
+                            PluginContext.Operations.Print(PluginContext.Operations.GetReportPrinter(), doc, false);
                         }
 
                         return null;
