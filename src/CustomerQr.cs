@@ -36,7 +36,7 @@ namespace Resto.Front.Api.QrServicePlugin
                     wb.Headers.Add("Content-Type", "application/json");
                     // Blocks the calling thread until the service responds; errors are only
                     // logged.
-                    var resp = wb.UploadString(Properties.Settings.Default.customer_qr_url + "/api/qr/show", json);
+                    wb.UploadString(Properties.Settings.Default.customer_qr_url + "/api/qr/show", json);
                 }
             }
             catch (Exception e)
@@ -64,7 +64,7 @@ namespace Resto.Front.Api.QrServicePlugin
                 using (var wb = new WebClient())
                 {
                     wb.Headers.Add("Content-Type", "application/json");
-                    var resp = wb.UploadString(Properties.Settings.Default.customer_qr_url + "/api/qr/hide", json);
+                    wb.UploadString(Properties.Settings.Default.customer_qr_url + "/api/qr/hide", json);
                 }
             }
             catch (Exception e)

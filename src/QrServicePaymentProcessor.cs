@@ -113,14 +113,14 @@ namespace Resto.Front.Api.QrServicePlugin
                         break;
                     }
                 }
-                catch (EntityModifiedException ex)
+                catch (EntityModifiedException)
                 {
                     // There is a problem related to the fact that modification of the order (payment) occurs immediately after performing a payment operation.
                     // The order at this moment is not yet completed (supplemented by a payment) when transmitted to the plug-in, and you are trying to correct it at this moment using the old version.
                     // Then we get the exception mentioned above. After 100 ms, everything is fine.
                     Thread.Sleep(100);
                 }
-                catch (Exception ex) // others exceptions
+                catch (Exception) // others exceptions
                 {
                     throw;
                 }
@@ -256,7 +256,6 @@ namespace Resto.Front.Api.QrServicePlugin
                     doc.Add(qr);
                     doc.Add(after);
 
-                    var date = DateTime.Now;
                     if (data == null)
                     {
                         // Records created here are always fastfood, which is what the sum-change

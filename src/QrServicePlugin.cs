@@ -136,7 +136,7 @@ namespace Resto.Front.Api.QrServicePlugin
             // A due time of zero makes the first status check run at once. After that, each pass
             // reschedules itself. The timer is started once the field holds it.
             this.timer = new System.Threading.Timer(this.state_callback);
-            this.timer.Change(TimeSpan.FromSeconds(0), Settings.Default.interval);
+            this.timer.Change(TimeSpan.Zero, Settings.Default.interval);
             this.subscriptions.Push(this.timer);
 
 
